@@ -1,0 +1,24 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace LannoNex.PCAS.ServerInterface
+{
+    /// <summary>
+    /// IUnknown-only interface: clients bind to the vtable, so member order and signatures must not
+    /// change.
+    /// </summary>
+    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    public interface IKOAS_CamCom
+    {
+        /// <summary>
+        /// automatic is passed by ref, so the gateway's value is written back to the caller.
+        /// </summary>
+        bool Connect(string applicationName, string versionName, string progressAssemblyName, IntPtr parentControl, bool manage, bool consoleMode, string optionalServerInfo, ref bool automatic);
+        bool GetArrayOfServiceInformationStrings(out string[] serviceInformationsStrings);
+        bool OpenServicesByStringArrays(string[] serviceInformationStringArray, out string[] serviceSessionInformationStringArray);
+        bool DoServiceCommand(uint sessionNumber, uint serviceCommandID, object commandParameters, out object commandResults);
+        void Dispose();
+        string GetServerAddress();
+        ushort GetServerPort();
+    }
+}
