@@ -32,16 +32,17 @@ namespace LannoNex.PCAS.ALVIRIOGateway
         {
             automatic = string.IsNullOrEmpty(optionalServerInfo);
             string[] server = (automatic ? DefaultServer : optionalServerInfo).Split(':');
+            ushort port = ushort.Parse(server[1]);
             try
             {
-                myClient = new TcpClient(server[0], ushort.Parse(server[1]));
+                myClient = new TcpClient(server[0], port);
             }
             catch (SocketException)
             {
                 return false;
             }
             Address = server[0];
-            Port = ushort.Parse(server[1]);
+            Port = port;
             object result = null;
             return Call(ref result, "Connect", applicationName, version, manage);
         }
