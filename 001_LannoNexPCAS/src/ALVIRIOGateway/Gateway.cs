@@ -49,18 +49,12 @@ namespace LannoNex.PCAS.ALVIRIOGateway
 
         public bool GetArrayOfServiceInformationStrings(ref string[] serviceInformationStrings)
         {
-            object result = null;
-            bool accepted = Call(ref result, "GetArrayOfServiceInformationStrings");
-            serviceInformationStrings = (string[]) result;
-            return accepted;
+            return Call(ref serviceInformationStrings, "GetArrayOfServiceInformationStrings");
         }
 
         public bool OpenServicesByStringArrays(string[] serviceInformationStringArray, ref string[] serviceSessionInformationStringArray)
         {
-            object result = null;
-            bool accepted = Call(ref result, "OpenServicesByStringArrays", serviceInformationStringArray);
-            serviceSessionInformationStringArray = (string[]) result;
-            return accepted;
+            return Call(ref serviceSessionInformationStringArray, "OpenServicesByStringArrays", serviceInformationStringArray);
         }
 
         public bool DoServiceCommand(uint sessionNumber, uint serviceCommandID, object commandParameters, ref object commandResults)
@@ -78,7 +72,7 @@ namespace LannoNex.PCAS.ALVIRIOGateway
         }
 
         // Without a connection nothing is sent and the call fails.
-        private bool Call(ref object result, params object[] request)
+        private bool Call<T>(ref T result, params object[] request)
         {
             if (myClient == null)
             {
@@ -87,7 +81,7 @@ namespace LannoNex.PCAS.ALVIRIOGateway
             NetworkStream stream = myClient.GetStream();
             myFormatter.Serialize(stream, request);
             object[] reply = (object[]) myFormatter.Deserialize(stream);
-            result = reply[1];
+            result = (T) reply[1];
             return (bool) reply[0];
         }
     }
