@@ -63,12 +63,8 @@ namespace System.Management.Automation
             foreach (string line in script.Split('\n'))
             {
                 Match assignment = Regex.Match(line, @"^\s*\$(\w+)\s*=(.*)");
-                List<object> words = new List<object>();
-                foreach (Match token in ourToken.Matches(assignment.Success ? assignment.Groups[2].Value : line))
-                {
-                    words.Add(token.Groups[1].Success ? Regex.Replace(token.Groups[1].Value, "(" + Quote + ")" + Quote, "$1") : Value(token.Value));
-                }
-                object result = words.Count > 0 ? Run(words, errors) : null;
+                MatchCollection tokens = ourToken.Matches(assignment.Success ? assignment.Groups[2].Value : line);
+                object result = tokens.Count > 0 ? Run(tokens, errors) : null;
                 if (assignment.Success)
                 {
                     myVariables[assignment.Groups[1].Value] = result;
@@ -80,8 +76,19 @@ namespace System.Management.Automation
         {
         }
 
-        private object Value(string word)
+        // Only an unquoted word can name a parameter, so a quoted value may begin with a dash.
+        private static bool IsName(Match token)
         {
+            return !token.Groups[1].Success && token.Value.StartsWith("-");
+        }
+
+        private object Value(Match token)
+        {
+            string word = token.Value;
+            if (token.Groups[1].Success)
+            {
+                return Regex.Replace(token.Groups[1].Value, "(" + Quote + ")" + Quote, "$1");
+            }
             if (!word.StartsWith("$") || word == "$")
             {
                 return word;
@@ -90,24 +97,23 @@ namespace System.Management.Automation
             return name == "true" ? true : name == "false" ? (object) false : myVariables.TryGetValue(name, out object value) ? value : null;
         }
 
-        private object Run(List<object> words, IList errors)
+        private object Run(MatchCollection tokens, IList errors)
         {
             // A -name takes the next word as its value unless that is another -name; then it is a
             // switch. Words without a name are positional.
-            string cmdlet = words[0].ToString().ToLowerInvariant();
+            string cmdlet = tokens[0].Value.ToLowerInvariant();
             Dictionary<string, object> parameters = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             List<object> positional = new List<object>();
-            for (int i = 1; i < words.Count; i++)
+            for (int i = 1; i < tokens.Count; i++)
             {
-                string name = words[i] as string;
-                if (name != null && name.StartsWith("-"))
+                if (IsName(tokens[i]))
                 {
-                    bool isSwitch = i + 1 == words.Count || (words[i + 1] as string ?? "").StartsWith("-");
-                    parameters[name.Substring(1)] = isSwitch ? true : words[++i];
+                    bool isSwitch = i + 1 == tokens.Count || IsName(tokens[i + 1]);
+                    parameters[tokens[i].Value.Substring(1)] = isSwitch ? true : Value(tokens[++i]);
                 }
                 else
                 {
-                    positional.Add(words[i]);
+                    positional.Add(Value(tokens[i]));
                 }
             }
 
@@ -122,7 +128,7 @@ namespace System.Management.Automation
             }
             if (!myExchange || (cmdlet != "enable-mailbox" && cmdlet != "new-mailbox"))
             {
-                errors.Add("The term '" + words[0] + "' is not recognized as a cmdlet.");
+                errors.Add("The term '" + tokens[0].Value + "' is not recognized as a cmdlet.");
                 return null;
             }
 
