@@ -11,9 +11,9 @@ namespace LannoNex.PCAS.CAM
     /// </summary>
     [ClassInterface(ClassInterfaceType.None)]
     [Guid("8F50183D-229F-38CC-9A1E-D864F10A7AA6")]
-    public class ClientAccessModuleComWrapper : LannoNex.PCAS.ServerInterface.IKOAS_CamCom
+    public class ClientAccessModuleComWrapper : IKOAS_CamCom
     {
-        private ALVIRIOGateway.Gateway myGateway;
+        private Gateway myGateway;
 
         public ClientAccessModuleComWrapper()
         {
