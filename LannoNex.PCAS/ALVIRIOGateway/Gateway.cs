@@ -47,9 +47,9 @@ namespace LannoNex.PCAS.ALVIRIOGateway
             return Call(ref result, "Connect", applicationName, version, manage);
         }
 
-        public bool GetArrayOfServiceInformationStrings(ref string[] serviceInformationStrings)
+        public bool GetArrayOfServiceInformationStrings(ref string[] serviceInformationStringArray)
         {
-            return Call(ref serviceInformationStrings, "GetArrayOfServiceInformationStrings");
+            return Call(ref serviceInformationStringArray, "GetArrayOfServiceInformationStrings");
         }
 
         public bool OpenServicesByStringArrays(string[] serviceInformationStringArray, ref string[] serviceSessionInformationStringArray)

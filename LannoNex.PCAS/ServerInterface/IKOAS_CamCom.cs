@@ -13,8 +13,8 @@ namespace LannoNex.PCAS.ServerInterface
         /// <summary>
         /// automatic is passed by ref, so the gateway's value is written back to the caller.
         /// </summary>
-        bool Connect(string applicationName, string versionName, string progressAssemblyName, IntPtr parentControl, bool manage, bool consoleMode, string optionalServerInfo, ref bool automatic);
-        bool GetArrayOfServiceInformationStrings(out string[] serviceInformationsStrings);
+        bool Connect(string applicationName, string version, string progressDialogAssemblyName, IntPtr parentControl, bool manage, bool consoleMode, string optionalServerInfo, ref bool automatic);
+        bool GetArrayOfServiceInformationStrings(out string[] serviceInformationStringArray);
         bool OpenServicesByStringArrays(string[] serviceInformationStringArray, out string[] serviceSessionInformationStringArray);
         bool DoServiceCommand(uint sessionNumber, uint serviceCommandID, object commandParameters, out object commandResults);
         void Dispose();
