@@ -1,11 +1,7 @@
 using System;
 using System.Collections;
-using System.Collections.Generic;
-using System.Security.Principal;
 using System.Diagnostics;
-using LannoNex.PowerControls.NETLibrary;
 
-using System.Management;
 using System.Management.Automation;
 using System.Management.Automation.Runspaces;
 
